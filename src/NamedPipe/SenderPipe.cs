@@ -1,0 +1,46 @@
+using System;
+using System.IO.Pipes;
+using System.Threading;
+
+namespace TunePSVRSync.NamedPipe
+{
+    public class SenderPipe : PipeBase
+    {
+        public SenderPipe(string pipeName, string machineName = ".")
+            : base(new NamedPipeClientStream(machineName, pipeName, PipeDirection.Out))
+        {
+        }
+
+        /// <summary>
+        /// Connect blocks for up to 30 seconds, so it runs on its own thread.
+        /// </summary>
+        public void ConnectAsync()
+        {
+            Thread connectThread = new Thread(ClientConnect);
+            connectThread.Start();
+        }
+
+        private void ClientConnect()
+        {
+            try
+            {
+                ((NamedPipeClientStream)m_Pipe).Connect(30000);
+            }
+            catch
+            {
+                // The exception is raised on the connect thread, where nothing here catches it.
+                ShutDown();
+                throw new Exception("ClientConnect timeouted");
+            }
+        }
+
+        public void SendData(byte[] data)
+        {
+            // Data sent before the connection completes is dropped silently.
+            if (m_Pipe.IsConnected)
+            {
+                m_Pipe.Write(data, 0, data.Length);
+            }
+        }
+    }
+}
