@@ -32,7 +32,7 @@ namespace TunePSVRSync.NamedPipe
         void StartReceiverThread()
         {
             m_keepAlive = true;
-            var thr = new Thread(HandleCom) { Name = m_Pipe + "ReceiverPipeThread" };
+            var thr = new Thread(HandleCom) { Name = m_pipeName + "ReceiverPipeThread" };
             thr.Start();
         }
 
@@ -40,7 +40,7 @@ namespace TunePSVRSync.NamedPipe
         {
             // One worker per connection; events are raised there so slow handlers do not stall
             // pipe reads.
-            ThreadQueue<byte[]> workerThread = new ThreadQueue<byte[]>(WorkerFunc, 2000, m_Pipe + "ReceiverPipeWorkerThread");
+            ThreadQueue<byte[]> workerThread = new ThreadQueue<byte[]>(WorkerFunc, 2000, m_pipeName + "ReceiverPipeWorkerThread");
             byte[] bufferData = new byte[65536];
             byte[] resultData = null;
             while (m_keepAlive)
