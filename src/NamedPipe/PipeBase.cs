@@ -23,8 +23,7 @@ namespace TunePSVRSync.NamedPipe
 
         public bool IsConnected
         {
-            // Throws if called after ShutDown, since the pipe is then null.
-            get { return m_Pipe.IsConnected; }
+            get { return m_Pipe != null && m_Pipe.IsConnected; }
         }
 
         public virtual void ShutDown()
