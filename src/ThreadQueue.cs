@@ -52,8 +52,7 @@ namespace TunePSVRSync
 
         public void Terminate()
         {
-            // Items added after this are dropped, and anything still queued when the worker sees
-            // the flag is never processed.
+            // Items added after this are dropped; those queued before it are still handed on.
             m_continue = false;
             m_event.Set();
             // Spins until the worker loop has exited, so the event is never closed while the
@@ -67,9 +66,12 @@ namespace TunePSVRSync
 
         void Worker()
         {
-            while (m_continue)
+            // Runs one more pass after the stopped flag is seen, to hand on what was queued before.
+            bool running = true;
+            while (running)
             {
-                bool shouldWaitForSomething = true;
+                running = m_continue;
+                bool shouldWaitForSomething = running;
 
                 lock(m_lock)
                 {

@@ -8,7 +8,7 @@ namespace TunePSVRSync.Tests
     public class ThreadQueueTests
     {
         [Fact]
-        public void ItemsAndBatchesArriveInTheOrderAddedAndNothingAfterTerminate()
+        public void ItemsAndBatchesArriveInOrderAndTerminateHandsOnWhatWasQueuedBeforeItOnly()
         {
             IEnumerable<int> added = Enumerable.Range(0, 1000);
             List<int> items = new List<int>();
@@ -29,6 +29,21 @@ namespace TunePSVRSync.Tests
 
             Assert.Equal(added, items);
             Assert.Equal(added, batches.SelectMany(b => b));
+
+            // Item 2 is queued while item 1 is being handled, and Terminate comes before item 1 ends.
+            ManualResetEventSlim started = new ManualResetEventSlim(false);
+            ManualResetEventSlim gate = new ManualResetEventSlim(false);
+            List<int> handed = new List<int>();
+            ThreadQueue<int> held = new ThreadQueue<int>((int item) => { started.Set(); gate.Wait(); handed.Add(item); }, 2000, "held");
+            held.Add(1);
+            started.Wait();
+            held.Add(2);
+            Thread terminating = new Thread(held.Terminate);
+            terminating.Start();
+            Thread.Sleep(100);
+            gate.Set();
+            Assert.True(terminating.Join(10000));
+            Assert.Equal(new[] { 1, 2 }, handed);
         }
     }
 }
