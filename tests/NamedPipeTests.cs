@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -73,13 +74,20 @@ namespace TunePSVRSync.Tests
         }
 
         [Fact]
-        public void SenderDropsBytesBeforeConnectingAndReceiverHandsOnChunksOfAtMost64KiB()
+        public void OneWaySendAndReceiveSurviveAnEarlyShutDownAPeerThatClosesAndAConnectTimeout()
         {
             string name = FreshName();
+            SenderPipe unanswered = new SenderPipe(FreshName());
+            unanswered.ConnectAsync();
+            Stopwatch sinceConnect = Stopwatch.StartNew();
+            ReceiverPipe shutBeforeAnyClient = new ReceiverPipe(name);
+            shutBeforeAnyClient.StartAsync();
+            shutBeforeAnyClient.ShutDown();
             ReceiverPipe receiver = new ReceiverPipe(name);
             SenderPipe sender = new SenderPipe(name);
             List<byte[]> chunks = new List<byte[]>();
-            receiver.DateRecieved += data => { lock (chunks) { chunks.Add(data); } };
+            Thread worker = null;
+            receiver.DateRecieved += data => { lock (chunks) { chunks.Add(data); worker = Thread.CurrentThread; } };
 
             sender.SendData(new byte[] { 1, 2, 3 });
             receiver.StartAsync();
@@ -88,8 +96,9 @@ namespace TunePSVRSync.Tests
             Within(sender.WaitForConnection);
             byte[] message = Enumerable.Range(0, 200000).Select(i => (byte)(i % 251)).ToArray();
             sender.SendData(message);
-            Assert.True(SpinWait.SpinUntil(() => { lock (chunks) { return chunks.Sum(c => c.Length) >= message.Length; } }, s_timeout));
             sender.ShutDown();
+            Assert.True(SpinWait.SpinUntil(() => { lock (chunks) { return chunks.Sum(c => c.Length) >= message.Length; } }, s_timeout));
+            Assert.True(worker.Join(s_timeout));
             receiver.ShutDown();
 
             lock (chunks)
@@ -97,6 +106,10 @@ namespace TunePSVRSync.Tests
                 Assert.All(chunks, c => Assert.InRange(c.Length, 1, 65536));
                 Assert.Equal(message, chunks.SelectMany(c => c).ToArray());
             }
+            // The connect gives up after 30 seconds; the process lives on and sending drops the bytes.
+            Thread.Sleep(TimeSpan.FromSeconds(31) - sinceConnect.Elapsed);
+            unanswered.SendData(message);
+            Assert.False(unanswered.IsConnected);
         }
     }
 }

@@ -25,7 +25,15 @@ namespace TunePSVRSync.NamedPipe
 
         void WaitForClient()
         {
-            ((NamedPipeServerStream)m_Pipe).WaitForConnection();
+            try
+            {
+                ((NamedPipeServerStream)m_Pipe).WaitForConnection();
+            }
+            catch when (!m_keepAlive)
+            {
+                // ShutDown closed the pipe before a client arrived.
+                return;
+            }
             StartReceiverThread();
         }
 
@@ -62,6 +70,11 @@ namespace TunePSVRSync.NamedPipe
                         }
                         workerThread.Add(resultData);
                     }
+                    else
+                    {
+                        // Read returns 0 once the peer has closed its end.
+                        break;
+                    }
                 }
                 catch
                 {
@@ -97,7 +110,7 @@ namespace TunePSVRSync.NamedPipe
             // Gives the reading thread time to see the cleared flag before the pipe is torn down.
             Thread.Sleep(100);
 
-            if (m_Pipe != null)
+            if (IsConnected)
                 ((NamedPipeServerStream)m_Pipe).Disconnect();
             base.ShutDown();
         }

@@ -28,16 +28,15 @@ namespace TunePSVRSync.NamedPipe
             }
             catch
             {
-                // The exception is raised on the connect thread, where nothing here catches it.
+                // Nothing on this thread could catch a rethrow, so a timed-out sender is only shut down.
                 ShutDown();
-                throw new Exception("ClientConnect timeouted");
             }
         }
 
         public void SendData(byte[] data)
         {
             // Data sent before the connection completes is dropped silently.
-            if (m_Pipe.IsConnected)
+            if (IsConnected)
             {
                 m_Pipe.Write(data, 0, data.Length);
             }
