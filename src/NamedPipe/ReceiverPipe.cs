@@ -55,10 +55,9 @@ namespace TunePSVRSync.NamedPipe
             {
                 try
                 {
-                    int numOfBytes = 0;
                     // One read returns at most 64 KiB, and a single message may arrive split
                     // across several chunks.
-                    numOfBytes = m_Pipe.Read(bufferData, 0, bufferData.Length);
+                    int numOfBytes = m_Pipe.Read(bufferData, 0, bufferData.Length);
                     if (numOfBytes > 0)
                     {
                         // Copied because the buffer is reused by the next read while the worker
